@@ -1,0 +1,14 @@
+/*
+ * Value struct whose static CopyFrom hands the target and source pointers straight to Module1.yd.
+ */
+using System.Diagnostics;
+using System.Resources;
+using Debugger = System.Diagnostics.Debugger;
+
+namespace std
+{
+	internal struct NativeCopyValueA
+	{
+		public unsafe static void CopyFrom(NativeCopyValueA* target, NativeCopyValueA* source) { Module1.yd(target, source); }
+	}
+}

@@ -1,0 +1,14 @@
+/*
+ * Value struct whose static CopyFrom hands the target and source pointers straight to Module1.yy.
+ */
+using System.Diagnostics;
+using System.Resources;
+using Debugger = System.Diagnostics.Debugger;
+
+namespace std
+{
+	internal struct NativeCopyValueB
+	{
+		public unsafe static void CopyFrom(NativeCopyValueB* target, NativeCopyValueB* source) { Module1.yy(target, source); }
+	}
+}

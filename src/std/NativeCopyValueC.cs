@@ -1,0 +1,14 @@
+/*
+ * Value struct whose static CopyFrom hands the target and source pointers straight to Module1.agv.
+ */
+using System.Diagnostics;
+using System.Resources;
+using Debugger = System.Diagnostics.Debugger;
+
+namespace std
+{
+	internal struct NativeCopyValueC
+	{
+		public unsafe static void CopyFrom(NativeCopyValueC* target, NativeCopyValueC* source) { Module1.agv(target, source); }
+	}
+}

@@ -1,0 +1,14 @@
+/*
+ * Value struct whose static CopyFrom hands the target and source pointers straight to Module1.abj.
+ */
+using System.Diagnostics;
+using System.Resources;
+using Debugger = System.Diagnostics.Debugger;
+
+namespace std
+{
+	internal struct NativeCopyValueD
+	{
+		public unsafe static void CopyFrom(NativeCopyValueD* target, NativeCopyValueD* source) { Module1.abj(target, source); }
+	}
+}

@@ -1,0 +1,18 @@
+/*
+ * Declares a 28-byte sequential struct whose static helpers hand raw pointers straight to
+ * Module1.agj and Module1.agk.
+ */
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Resources;
+using Debugger = System.Diagnostics.Debugger;
+
+namespace std
+{
+	[StructLayout(LayoutKind.Sequential, Size = 28)]
+	internal struct NativeValue28
+	{
+		public unsafe static void CopyFrom(NativeValue28* target, NativeValue28* source) { Module1.agj(target, source); }
+		public unsafe static void Destroy(NativeValue28* target) { Module1.agk(target); }
+	}
+}
