@@ -161,6 +161,18 @@ namespace Addon
 			}
 		}
 
+		public void ServerCommand(string Command)
+		{
+			unsafe
+			{
+				// The command passes through an unmanaged ANSI buffer to the server's console,
+				// which runs it before the buffer is freed.
+				sbyte* command = (sbyte*)Marshal.StringToHGlobalAnsi(Command).ToPointer();
+				Module1.ExecuteCommand(command);
+				Marshal.FreeHGlobal((IntPtr)command);
+			}
+		}
+
 		public ServerClient GetClient(int ClientNum)
 		{
 			unsafe
@@ -245,6 +257,38 @@ namespace Addon
 			}
 		}
 
+		/// <summary>
+		/// Loads each file of Folder that matches Pattern and hands one new instance of each
+		/// non-abstract CPlugin subclass in it to LoadPlugin. Files that cannot be loaded as
+		/// assemblies are skipped, as in ResolveAssembly, and a missing folder loads nothing.
+		/// </summary>
+		internal static void LoadAssemblies(string Folder, string Pattern)
+		{
+			if (!Directory.Exists(Folder))
+			{
+				return;
+			}
+			foreach (string pluginFile in Directory.GetFiles(Folder, Pattern))
+			{
+				Assembly pluginAssembly = null;
+				try
+				{
+					pluginAssembly = Assembly.LoadFile(new FileInfo(pluginFile).FullName);
+				}
+				catch (Exception)
+				{
+					continue;
+				}
+				foreach (Type pluginType in pluginAssembly.GetTypes())
+				{
+					if (pluginType.IsSubclassOf(typeof(CPlugin)) && !pluginType.IsAbstract)
+					{
+						PluginCode.LoadPlugin((CPlugin)Activator.CreateInstance(pluginType));
+					}
+				}
+			}
+		}
+
 		public static Assembly ResolveAssembly(object sender, ResolveEventArgs args)
 		{
 			// Any requested name containing "addon" gets this assembly, so plugins built against
@@ -309,6 +353,32 @@ namespace Addon
 				{
 				}
 			}
+		}
+
+		public static unsafe ChatType TriggerSay(sbyte* Message, ConnectionInfo_t* Client, int ClientNum)
+		{
+			// The first plugin to answer other than ChatContinue decides, and later plugins are
+			// not asked.
+			ChatType TChatType = ChatType.ChatContinue;
+			string TMessage = new string(Message);
+			ServerClient TClient = null;
+			TClient = new ServerClient();
+			TClient.SetInformation(Client, ClientNum);
+			foreach (CPlugin TPlugin in PluginCode._plugins)
+			{
+				try
+				{
+					TChatType = TPlugin.OnSay(TMessage, TClient);
+				}
+				catch (Exception)
+				{
+				}
+				if (TChatType != ChatType.ChatContinue)
+				{
+					return TChatType;
+				}
+			}
+			return ChatType.ChatContinue;
 		}
 
 		public static unsafe string TriggerBanCheck(sbyte* XUID)
