@@ -34,13 +34,13 @@ internal static unsafe class Module1
 	internal static ConnectionInfo_t*[] Clients = new ConnectionInfo_t*[18];
 	internal static int MapRunning;
 
-	internal static sbyte* ahh(sbyte* name)
+	internal static sbyte* GetDvarValue(sbyte* name)
 	{
 		IntPtr value;
 		return Module1.Dvars.TryGetValue(new string(name), out value) ? (sbyte*)value : null;
 	}
 
-	internal static int ahi()
+	internal static int IsMapRunning()
 	{
 		return Module1.MapRunning;
 	}
@@ -55,32 +55,32 @@ internal static unsafe class Module1
 		Environment.Exit(exitCode);
 	}
 
-	internal static void yd(std.NativeCopyValueA* target, std.NativeCopyValueA* source)
+	internal static void CopyNativeValueA(std.NativeCopyValueA* target, std.NativeCopyValueA* source)
 	{
 		*target = *source;
 	}
 
-	internal static void yy(std.NativeCopyValueB* target, std.NativeCopyValueB* source)
+	internal static void CopyNativeValueB(std.NativeCopyValueB* target, std.NativeCopyValueB* source)
 	{
 		*target = *source;
 	}
 
-	internal static void agv(std.NativeCopyValueC* target, std.NativeCopyValueC* source)
+	internal static void CopyNativeValueC(std.NativeCopyValueC* target, std.NativeCopyValueC* source)
 	{
 		*target = *source;
 	}
 
-	internal static void abj(std.NativeCopyValueD* target, std.NativeCopyValueD* source)
+	internal static void CopyNativeValueD(std.NativeCopyValueD* target, std.NativeCopyValueD* source)
 	{
 		*target = *source;
 	}
 
-	internal static void agj(std.NativeValue28* target, std.NativeValue28* source)
+	internal static void CopyNativeValue28(std.NativeValue28* target, std.NativeValue28* source)
 	{
 		*target = *source;
 	}
 
-	internal static void agk(std.NativeValue28* target)
+	internal static void DestroyNativeValue28(std.NativeValue28* target)
 	{
 		*target = default(std.NativeValue28);
 	}

@@ -136,7 +136,7 @@ namespace Addon
 				// The name passes through an unmanaged ANSI buffer that is freed right after the
 				// lookup, and a null result becomes an empty string.
 				sbyte* dvarName = (sbyte*)Marshal.StringToHGlobalAnsi(Dvar).ToPointer();
-				sbyte* dvarValue = Module1.ahh(dvarName);
+				sbyte* dvarValue = Module1.GetDvarValue(dvarName);
 				Marshal.FreeHGlobal((IntPtr)dvarName);
 				if (dvarValue == null)
 				{
@@ -177,9 +177,9 @@ namespace Addon
 		{
 			unsafe
 			{
-				// Numbers of 18 and up, a zero result from Module1.ahi, or an empty slot all give
+				// Numbers of 18 and up, a zero result from Module1.IsMapRunning, or an empty slot all give
 				// null.
-				if (ClientNum >= 18 || !Convert.ToBoolean(Module1.ahi()))
+				if (ClientNum >= 18 || !Convert.ToBoolean(Module1.IsMapRunning()))
 				{
 					return null;
 				}
@@ -199,14 +199,14 @@ namespace Addon
 		{
 			List<ServerClient> Return_Value = null;
 			ServerClient TClient = null;
-			if (Convert.ToBoolean(Module1.ahi()) == false)
+			if (Convert.ToBoolean(Module1.IsMapRunning()) == false)
 			{
 				return null;
 			}
 			Return_Value = new List<ServerClient>();
 			ConnectionInfo_t* clientInfo = (ConnectionInfo_t*)0;
 			// Scans all 18 slots and skips empty ones, so ClientNum values can have gaps: clients
-			// in slots 0 and 3 give a two-item list numbered 0 and 3. A zero Module1.ahi result
+			// in slots 0 and 3 give a two-item list numbered 0 and 3. A zero Module1.IsMapRunning result
 			// returns null instead of an empty list.
 			for (int clientNum = 0; clientNum < 18; clientNum = clientNum + 1)
 			{

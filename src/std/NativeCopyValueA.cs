@@ -1,5 +1,5 @@
 /*
- * Value struct whose static CopyFrom hands the target and source pointers straight to Module1.yd.
+ * Value struct whose static CopyFrom hands the target and source pointers straight to Module1.CopyNativeValueA.
  */
 using System.Diagnostics;
 using System.Resources;
@@ -9,6 +9,6 @@ namespace std
 {
 	internal struct NativeCopyValueA
 	{
-		public unsafe static void CopyFrom(NativeCopyValueA* target, NativeCopyValueA* source) { Module1.yd(target, source); }
+		public unsafe static void CopyFrom(NativeCopyValueA* target, NativeCopyValueA* source) { Module1.CopyNativeValueA(target, source); }
 	}
 }

@@ -1,5 +1,5 @@
 /*
- * Value struct whose static CopyFrom hands the target and source pointers straight to Module1.yy.
+ * Value struct whose static CopyFrom hands the target and source pointers straight to Module1.CopyNativeValueB.
  */
 using System.Diagnostics;
 using System.Resources;
@@ -9,6 +9,6 @@ namespace std
 {
 	internal struct NativeCopyValueB
 	{
-		public unsafe static void CopyFrom(NativeCopyValueB* target, NativeCopyValueB* source) { Module1.yy(target, source); }
+		public unsafe static void CopyFrom(NativeCopyValueB* target, NativeCopyValueB* source) { Module1.CopyNativeValueB(target, source); }
 	}
 }

@@ -1,5 +1,5 @@
 /*
- * Value struct whose static CopyFrom hands the target and source pointers straight to Module1.agv.
+ * Value struct whose static CopyFrom hands the target and source pointers straight to Module1.CopyNativeValueC.
  */
 using System.Diagnostics;
 using System.Resources;
@@ -9,6 +9,6 @@ namespace std
 {
 	internal struct NativeCopyValueC
 	{
-		public unsafe static void CopyFrom(NativeCopyValueC* target, NativeCopyValueC* source) { Module1.agv(target, source); }
+		public unsafe static void CopyFrom(NativeCopyValueC* target, NativeCopyValueC* source) { Module1.CopyNativeValueC(target, source); }
 	}
 }

@@ -1,5 +1,5 @@
 /*
- * Value struct whose static CopyFrom hands the target and source pointers straight to Module1.abj.
+ * Value struct whose static CopyFrom hands the target and source pointers straight to Module1.CopyNativeValueD.
  */
 using System.Diagnostics;
 using System.Resources;
@@ -9,6 +9,6 @@ namespace std
 {
 	internal struct NativeCopyValueD
 	{
-		public unsafe static void CopyFrom(NativeCopyValueD* target, NativeCopyValueD* source) { Module1.abj(target, source); }
+		public unsafe static void CopyFrom(NativeCopyValueD* target, NativeCopyValueD* source) { Module1.CopyNativeValueD(target, source); }
 	}
 }
