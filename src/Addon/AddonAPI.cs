@@ -115,14 +115,14 @@ namespace Addon
 			switch (error)
 			{
 				case ErrorType.ErrorNormal:
-					System.Windows.Forms.MessageBox.Show("" + Function + "(): ERROR:\n" + Message, "Server Error");
+					System.Windows.Forms.MessageBox.Show(Function + "(): ERROR:\n" + Message, "Server Error");
 					break;
 				case ErrorType.ErrorCritical:
-					System.Windows.Forms.MessageBox.Show("" + Function + "(): FATAL ERROR:\n" + Message, "Server Error");
+					System.Windows.Forms.MessageBox.Show(Function + "(): FATAL ERROR:\n" + Message, "Server Error");
 					Module1.ExitProcess(0);
 					break;
 				case ErrorType.ErrorException:
-					System.Windows.Forms.MessageBox.Show("" + Function + "(): EXCEPTION OCCURED:\n" + Message, "Server Error");
+					System.Windows.Forms.MessageBox.Show(Function + "(): EXCEPTION OCCURED:\n" + Message, "Server Error");
 					Module1.ExitProcess(0);
 					break;
 			}
@@ -152,13 +152,8 @@ namespace Addon
 
 		public void SetDvar(string Dvar, string Value)
 		{
-			unsafe
-			{
-				string command = null;
-				// For example, Dvar "x" and Value "1" send the command "x 1".
-				command = "" + Dvar + " " + Value;
-				this.ServerCommand(command);
-			}
+			// For example, Dvar "x" and Value "1" send the command "x 1".
+			this.ServerCommand(Dvar + " " + Value);
 		}
 
 		public void ServerCommand(string Command)
@@ -179,7 +174,7 @@ namespace Addon
 			{
 				// Numbers of 18 and up, a zero result from Module1.IsMapRunning, or an empty slot all give
 				// null.
-				if (ClientNum >= 18 || !Convert.ToBoolean(Module1.IsMapRunning()))
+				if (ClientNum >= 18 || Module1.IsMapRunning() == 0)
 				{
 					return null;
 				}
@@ -199,12 +194,12 @@ namespace Addon
 		{
 			List<ServerClient> Return_Value = null;
 			ServerClient TClient = null;
-			if (Convert.ToBoolean(Module1.IsMapRunning()) == false)
+			if (Module1.IsMapRunning() == 0)
 			{
 				return null;
 			}
 			Return_Value = new List<ServerClient>();
-			ConnectionInfo_t* clientInfo = (ConnectionInfo_t*)0;
+			ConnectionInfo_t* clientInfo = null;
 			// Scans all 18 slots and skips empty ones, so ClientNum values can have gaps: clients
 			// in slots 0 and 3 give a two-item list numbered 0 and 3. A zero Module1.IsMapRunning result
 			// returns null instead of an empty list.
