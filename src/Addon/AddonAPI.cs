@@ -228,28 +228,19 @@ namespace Addon
 
 		static PluginCode()
 		{
-			unsafe
-			{
-				_plugins = null;
-			}
+			_plugins = null;
 		}
 
 		internal static void LoadPlugins()
 		{
-			unsafe
-			{
-				PluginCode.LoadAssemblies("plugins", "*.dll");
-			}
+			PluginCode.LoadAssemblies("plugins", "*.dll");
 		}
 
 		public static void Initialize()
 		{
-			unsafe
-			{
-				AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(PluginCode.ResolveAssembly);
-				_plugins = new List<CPlugin>();
-				PluginCode.LoadPlugins();
-			}
+			AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(PluginCode.ResolveAssembly);
+			_plugins = new List<CPlugin>();
+			PluginCode.LoadPlugins();
 		}
 
 		/// <summary>
@@ -324,10 +315,7 @@ namespace Addon
 
 		public static void LoadPlugin(CPlugin script)
 		{
-			unsafe
-			{
-				PluginCode._plugins.Add(script);
-			}
+			PluginCode._plugins.Add(script);
 		}
 
 		public static unsafe void TriggerConnect(ConnectionInfo_t* Client, int ClientNum)
