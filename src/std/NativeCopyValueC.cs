@@ -1,9 +1,7 @@
 /*
  * Value struct whose static CopyFrom hands the target and source pointers straight to Module1.CopyNativeValueC.
  */
-using System.Diagnostics;
 using System.Resources;
-using Debugger = System.Diagnostics.Debugger;
 
 namespace std
 {

@@ -2,10 +2,8 @@
  * Declares a 28-byte sequential struct whose static helpers hand raw pointers straight to
  * Module1.CopyNativeValue28 and Module1.DestroyNativeValue28.
  */
-using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Resources;
-using Debugger = System.Diagnostics.Debugger;
 
 namespace std
 {
