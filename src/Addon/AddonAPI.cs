@@ -172,7 +172,7 @@ namespace Addon
 		{
 			unsafe
 			{
-				// Numbers of 18 and up, a zero result from Module1.IsMapRunning, or an empty slot all give
+				// Numbers of 18 and up, a zero result from IsMapRunning, or an empty slot all give
 				// null.
 				if (ClientNum >= 18 || Module1.IsMapRunning() == 0)
 				{
@@ -201,7 +201,7 @@ namespace Addon
 			Return_Value = new List<ServerClient>();
 			ConnectionInfo_t* clientInfo = null;
 			// Scans all 18 slots and skips empty ones, so ClientNum values can have gaps: clients
-			// in slots 0 and 3 give a two-item list numbered 0 and 3. A zero Module1.IsMapRunning result
+			// in slots 0 and 3 give a two-item list numbered 0 and 3. A zero IsMapRunning result
 			// returns null instead of an empty list.
 			for (int clientNum = 0; clientNum < 18; clientNum = clientNum + 1)
 			{

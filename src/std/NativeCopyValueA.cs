@@ -1,5 +1,6 @@
 /*
- * Value struct whose static CopyFrom hands the target and source pointers straight to Module1.CopyNativeValueA.
+ * Value struct whose static CopyFrom hands the target and source pointers straight
+ * to Module1.CopyNativeValueA.
  */
 using System.Resources;
 

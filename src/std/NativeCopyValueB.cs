@@ -1,5 +1,6 @@
 /*
- * Value struct whose static CopyFrom hands the target and source pointers straight to Module1.CopyNativeValueB.
+ * Value struct whose static CopyFrom hands the target and source pointers straight
+ * to Module1.CopyNativeValueB.
  */
 using System.Resources;
 

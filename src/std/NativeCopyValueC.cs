@@ -1,5 +1,6 @@
 /*
- * Value struct whose static CopyFrom hands the target and source pointers straight to Module1.CopyNativeValueC.
+ * Value struct whose static CopyFrom hands the target and source pointers straight
+ * to Module1.CopyNativeValueC.
  */
 using System.Resources;
 

@@ -1,5 +1,6 @@
 /*
- * Value struct whose static CopyFrom hands the target and source pointers straight to Module1.CopyNativeValueD.
+ * Value struct whose static CopyFrom hands the target and source pointers straight
+ * to Module1.CopyNativeValueD.
  */
 using System.Resources;
 
