@@ -48,7 +48,7 @@ public class Probe : CPlugin
 }
 
 /// <summary>
-/// Counts its loads in dvar plugin_loads; J1 finds it in a copy of this assembly in plugins/.
+/// Counts its loads in dvar plugin_loads; the first test finds it in a copy of this assembly in plugins/.
 /// </summary>
 public class CountingPlugin : CPlugin
 {
@@ -85,7 +85,7 @@ public unsafe class JobTests
 	}
 
 	[Fact]
-	public void J1_InitializeLoadsPluginsAndSkipsFilesThatAreNoAssembly()
+	public void InitializeLoadsPluginsAndSkipsFilesThatAreNoAssembly()
 	{
 		Directory.CreateDirectory("plugins");
 		File.Copy(typeof(CountingPlugin).Assembly.Location, "plugins/Counting.dll");
@@ -96,7 +96,7 @@ public unsafe class JobTests
 	}
 
 	[Fact]
-	public void J2_ResolveAssemblyBindsAddonAndLoadedNamesAndSkipsOtherFiles()
+	public void ResolveAssemblyBindsAddonAndLoadedNamesAndSkipsOtherFiles()
 	{
 		Directory.CreateDirectory("plugins");
 		File.WriteAllText("plugins/notes.dll", "not an assembly");
@@ -106,7 +106,7 @@ public unsafe class JobTests
 	}
 
 	[Fact]
-	public void J3_ServerEventsReachPluginsInLoadOrderPastOneThatThrows()
+	public void ServerEventsReachPluginsInLoadOrderPastOneThatThrows()
 	{
 		Start(new Probe { Name = "a" }, new Probe { Name = "x", Throws = true }, new Probe { Name = "b" });
 		PluginCode.TriggerServerLoad();
@@ -117,7 +117,7 @@ public unsafe class JobTests
 	}
 
 	[Fact]
-	public void J4_BanCheckDecidesBeforeConnect()
+	public void BanCheckDecidesBeforeConnect()
 	{
 		Start(new Probe { Name = "a" }, new Probe { Name = "b", BanXuid = "bad" }, new Probe { Name = "c", BanXuid = "bad" });
 		Module1.Execute("map mp_one");
@@ -132,7 +132,7 @@ public unsafe class JobTests
 	}
 
 	[Fact]
-	public void J5_FirstDecidingChatTypeWinsPastOneThatThrows()
+	public void FirstDecidingChatTypeWinsPastOneThatThrows()
 	{
 		Start(new Probe { Name = "a" }, new Probe { Name = "x", Throws = true, Chat = ChatType.ChatAll }, new Probe { Name = "b", Chat = ChatType.ChatNone }, new Probe { Name = "c", Chat = ChatType.ChatAll });
 		Module1.Execute("connect 0 Alice x1 50 25000");
@@ -143,7 +143,7 @@ public unsafe class JobTests
 	}
 
 	[Fact]
-	public void J6_J7_SetDvarThenGetDvarThroughTheConsole()
+	public void SetDvarThenGetDvarThroughTheConsole()
 	{
 		this.plugin.SetDvar("sv_hostname", "My  Server");
 		Assert.Equal("My  Server", this.plugin.GetDvar("sv_hostname"));
@@ -151,7 +151,7 @@ public unsafe class JobTests
 	}
 
 	[Fact]
-	public void J8_ClientsKeepSlotGapsAndNeedARunningMap()
+	public void ClientsKeepSlotGapsAndNeedARunningMap()
 	{
 		Start();
 		Module1.Execute("connect 0 Alice x1 50 25000");
