@@ -344,8 +344,7 @@ namespace Addon
 			// not asked.
 			ChatType TChatType = ChatType.ChatContinue;
 			string TMessage = new string(Message);
-			ServerClient TClient = null;
-			TClient = new ServerClient();
+			ServerClient TClient = new ServerClient();
 			TClient.SetInformation(Client, ClientNum);
 			foreach (CPlugin TPlugin in PluginCode._plugins)
 			{
